@@ -55,8 +55,8 @@ public sealed class Updater
                 // the header is absent, the running count below enforces the limit.
                 if (response.Content.Headers.ContentLength is { } contentLength && contentLength != item.Size) throw new InvalidDataException("Unexpected download size: " + item.Path);
                 long received = 0;
-                await using (var input = await response.Content.ReadAsStreamAsync(_ct))
-                await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true))
+                using (var input = await response.Content.ReadAsStreamAsync(_ct))
+                using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true))
                 {
                     var buffer = new byte[128 * 1024];
                     while (true)

@@ -52,8 +52,8 @@ public static class InstallerEngine
                 if(!expected.TryGetValue(entry.FullName,out var item) || !extracted.Add(entry.FullName) || entry.Length!=item.Size)
                     throw new InvalidDataException("Unexpected archive entry: "+entry.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-                await using(var input=entry.Open())
-                await using(var file=new FileStream(output,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,true))
+                using(var input=entry.Open())
+                using(var file=new FileStream(output,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,true))
                     await input.CopyToAsync(file,ct);
                 if(!await Integrity.MatchesAsync(staging,item,ct)) throw new InvalidDataException("Extraction verification failed: "+entry.FullName);
                 // Extraction fills 0 to 85 percent; Math.Max avoids dividing by zero when every

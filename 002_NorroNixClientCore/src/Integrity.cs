@@ -57,7 +57,7 @@ public static class Integrity
     }
     public static async Task<string> Sha256Async(string path,CancellationToken ct=default)
     {
-        await using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
+        using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
         var hash=await SHA256.HashDataAsync(stream,ct); return Convert.ToHexString(hash);
     }
     public static async Task<bool> MatchesAsync(string root,ManifestItem item,CancellationToken ct=default)
