@@ -30,10 +30,10 @@ public static class Integrity
             // Windows reserves these device names whatever the extension, so only the part before
             // the first dot is compared; for example "nul.txt" gives "NUL" and is refused.
             var name=part.Split('.')[0].ToUpperInvariant();
-            bool windowsName=part.Any(c=>c<' '||c=='"')||name=="CON"||name=="PRN"||name=="AUX"||name=="NUL";
+            bool unsafeOnWindows=part.Any(c=>c<' '||c=='"')||name=="CON"||name=="PRN"||name=="AUX"||name=="NUL";
             // COM1 to COM9 and LPT1 to LPT9 are reserved; COM0 and longer names like COM10 pass.
-            if(!windowsName && name.Length==4 && (name.StartsWith("COM")||name.StartsWith("LPT"))) {char c=name[3]; if(c>='1'&&c<='9')windowsName=true;}
-            if(windowsName) throw new InvalidDataException("Unsafe Windows file path: "+relative);
+            if(!unsafeOnWindows && name.Length==4 && (name.StartsWith("COM")||name.StartsWith("LPT"))) {char c=name[3]; if(c>='1'&&c<='9')unsafeOnWindows=true;}
+            if(unsafeOnWindows) throw new InvalidDataException("Unsafe Windows file path: "+relative);
         }
         var full=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
         var output=Path.GetFullPath(Path.Combine(full,relative.Replace('/',Path.DirectorySeparatorChar)));
@@ -58,7 +58,7 @@ public static class Integrity
     public static async Task<string> Sha256Async(string path,CancellationToken ct=default)
     {
         using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
-        var hash=await SHA256.HashDataAsync(stream,ct); return Convert.ToHexString(hash);
+        return Convert.ToHexString(await SHA256.HashDataAsync(stream,ct));
     }
     public static async Task<bool> MatchesAsync(string root,ManifestItem item,CancellationToken ct=default)
     {
